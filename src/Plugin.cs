@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
@@ -13,6 +14,138 @@ using UnityEngine.UI;
 
 namespace FogColdControl
 {
+    internal enum WeatherHazardKind
+    {
+        None,
+        Wind,
+        Snow,
+        Rain
+    }
+
+    [BepInPlugin(PluginGuid, "Fog&ColdControl", "1.0.0")]
+    [BepInDependency(ModConfigPatchTypes.ModConfigAssemblyName, BepInDependency.DependencyFlags.SoftDependency)]
+    public sealed class Plugin : BaseUnityPlugin
+    {
+        internal const string PluginGuid = "com.fogcoldcontrol";
+
+        internal static Plugin Instance;
+
+        private ConfigEntry<bool> _enableMod;
+        private ConfigEntry<bool> _suppressFogCold;
+        private ConfigEntry<bool> _nightCold;
+        private ConfigEntry<float> _fogSpeed;
+        private ConfigEntry<float> _fogDelay;
+        private ConfigEntry<float> _uiX;
+        private ConfigEntry<float> _uiY;
+        private ConfigEntry<float> _uiScale;
+
+        private void Awake()
+        {
+            Instance = this;
+            _enableMod = Config.Bind("Basic", "Enable Mod", true, string.Empty);
+            _suppressFogCold = Config.Bind("Basic", "Suppress Fog Cold", true, string.Empty);
+            _nightCold = Config.Bind("Basic", "Night Cold", true, string.Empty);
+            _fogSpeed = BindFloat("Basic", "Fog Speed", 0.3f, 0.1f, 5f);
+            _fogDelay = BindFloat("Basic", "Fog Delay", 500f, 10f, 1800f);
+            _uiX = BindFloat("HUD", "UI X", 0f, 0f, 3840f);
+            _uiY = BindFloat("HUD", "UI Y", 0f, 0f, 2160f);
+            _uiScale = BindFloat("HUD", "UI Scale", 0.9f, 0.5f, 2.5f);
+            new Harmony(PluginGuid).PatchAll();
+            LogInfo("[Fog&ColdControl] Loaded.");
+        }
+
+        private ConfigEntry<float> BindFloat(string section, string key, float value, float minimum, float maximum)
+        {
+            return Config.Bind(
+                section,
+                key,
+                value,
+                new ConfigDescription(string.Empty, new AcceptableValueRange<float>(minimum, maximum)));
+        }
+
+        internal static void LogInfo(string message)
+        {
+            if (Instance != null) Instance.Logger.LogInfo(message);
+        }
+
+        internal static bool ShouldSuppressFogColdDamage()
+        {
+            return false;
+        }
+
+        internal static void BeginLocalFogStatusSource()
+        {
+        }
+
+        internal static void EndLocalFogStatusSource()
+        {
+        }
+
+        internal static bool ShouldSuppressLocalFogSourceStatus(
+            CharacterAfflictions afflictions,
+            CharacterAfflictions.STATUSTYPE statusType)
+        {
+            return false;
+        }
+
+        internal static bool ShouldDisableNightColdFeatureLocally()
+        {
+            return false;
+        }
+
+        internal static bool ShouldForceFogCoverageEverywhere()
+        {
+            return false;
+        }
+
+        internal static bool ShouldBlockVanillaOrbFogWait(OrbFogHandler handler)
+        {
+            return false;
+        }
+
+        internal static void NotifyFogHandlerChanged(OrbFogHandler handler)
+        {
+        }
+
+        internal static void NotifyCampfireLit(Campfire campfire)
+        {
+        }
+
+        internal static void NotifyGuestFogSnapshot(OrbFogHandler handler, float size, bool moving)
+        {
+        }
+
+        internal static void NotifyWeatherTransition(WindChillZone zone)
+        {
+        }
+
+        internal static bool TryGetLocalizedModConfigSettingName(object setting, out string name)
+        {
+            name = null;
+            return false;
+        }
+
+        internal static bool TryGetLocalizedModConfigCategoryName(object setting, out string name)
+        {
+            name = null;
+            return false;
+        }
+
+        internal static bool IsModConfigFloatSetting(object setting)
+        {
+            return false;
+        }
+
+        internal static Dictionary<string, string> BuildModConfigUiTextMap()
+        {
+            return new Dictionary<string, string>();
+        }
+
+        internal void ScheduleModConfigUiLocalization(object menu)
+        {
+        }
+    }
+
     [HarmonyPatch(typeof(Fog), nameof(Fog.MakePlayerCold))]
     internal static class FogMakePlayerColdPatch
     {
