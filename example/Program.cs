@@ -3,26 +3,70 @@
 using System;
 using FogColdControl;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
+using static CharacterAfflictions.STATUSTYPE;
 
 internal static class Program
 {
+    private static Plugin _plugin;
+
     private static void Main()
     {
-        Character local = new GameObject("Local", typeof(PhotonView), typeof(CharacterAfflictions), typeof(Character))
-            .GetComponent<Character>();
+        Character local = AddCharacter("Local", PhotonNetwork.LocalPlayer);
         Character.localCharacter = local;
         local.Center = new Vector3(0f, 0f, 500f);
         OrbFogHandler handler = new GameObject("OrbFog", typeof(PhotonView), typeof(OrbFogHandler)).GetComponent<OrbFogHandler>();
         handler.sphere = new GameObject("FogSphere", typeof(FogSphere)).GetComponent<FogSphere>();
         MapHandler map = new GameObject("Map", typeof(MapHandler)).GetComponent<MapHandler>();
         map.currentSegment = Segment.Beach;
-        new GameObject("DayNight", typeof(DayNightManager));
+        DayNightManager dayNight = new GameObject("DayNight", typeof(DayNightManager)).GetComponent<DayNightManager>();
 
-        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        _plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
         Run(10f);
-        Console.WriteLine("Cold after 10 s outside the fog sphere: " + Status(local, CharacterAfflictions.STATUSTYPE.Cold));
+        Console.WriteLine("10 s outside the fog sphere, suppressed: Cold " + Status(local, Cold));
+        Set("Suppress Fog Cold", false);
+        Run(10f);
+        Console.WriteLine("10 s more, not suppressed: Cold " + Status(local, Cold));
+        local.data.isSkeleton = true;
+        Run(10f);
+        Console.WriteLine("10 s more as a skeleton: Injury " + Status(local, Injury));
+        Set("Suppress Fog Cold", true);
+        Run(10f);
+        Console.WriteLine("10 s more as a skeleton, suppressed: Injury " + Status(local, Injury));
+        local.data.isSkeleton = false;
+
+        local.Center = Vector3.zero;
+        Ascents.currentAscent = 5;
+        dayNight.isDay = 0f;
+        Run(10f);
+        Console.WriteLine("10 s of night on Beach at ascent 5: Cold " + Status(local, Cold) + ", Ascents.isNightCold " + Ascents.isNightCold);
+        Set("Night Cold", false);
+        Run(10f);
+        Console.WriteLine("10 s more with Night Cold off: Cold " + Status(local, Cold));
+
+        Character guest = AddCharacter("Guest", new Player { ActorNumber = 2 });
+        guest.Center = new Vector3(0f, 0f, 500f);
+        guest.refs.afflictions.AddStatus(Cold, 0.5f);
+        for (int second = 1; second <= 3; second++)
+        {
+            Run(1f);
+            Console.WriteLine($"Guest outside the sphere, {second} s: Cold {Status(guest, Cold)} after the host's pay-back");
+        }
+    }
+
+    private static Character AddCharacter(string name, Player owner)
+    {
+        GameObject gameObject = new GameObject(name, typeof(PhotonView), typeof(CharacterAfflictions));
+        gameObject.GetComponent<PhotonView>().Owner = owner;
+        return gameObject.AddComponent<Character>();
+    }
+
+    private static void Set(string key, object value)
+    {
+        _plugin.Config[key.StartsWith("UI") ? "HUD" : "Basic", key].BoxedValue = value;
+        Console.WriteLine($"-- {key} set to {value}");
     }
 
     private static void Run(float seconds)

@@ -11,6 +11,7 @@ using Photon.Realtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Zorro.Core;
 
 namespace FogColdControl
 {
@@ -39,6 +40,11 @@ namespace FogColdControl
         private ConfigEntry<float> _uiY;
         private ConfigEntry<float> _uiScale;
 
+        private static int _fogStatusDepth;
+        private readonly StatusCompensationLedger _fogColdLedger = new StatusCompensationLedger();
+        private float _fogColdSendTimer;
+        private Fog _verticalFog;
+
         private void Awake()
         {
             Instance = this;
@@ -63,34 +69,132 @@ namespace FogColdControl
                 new ConfigDescription(string.Empty, new AcceptableValueRange<float>(minimum, maximum)));
         }
 
+        private void Update()
+        {
+            ApplyNightCold();
+            PayBackGuestFogCold();
+        }
+
         internal static void LogInfo(string message)
         {
             if (Instance != null) Instance.Logger.LogInfo(message);
         }
 
+        private static bool IsModEnabled()
+        {
+            return Instance != null && Instance._enableMod.Value;
+        }
+
         internal static bool ShouldSuppressFogColdDamage()
         {
-            return false;
+            return IsModEnabled() && Instance._suppressFogCold.Value;
         }
 
         internal static void BeginLocalFogStatusSource()
         {
+            _fogStatusDepth++;
         }
 
         internal static void EndLocalFogStatusSource()
         {
+            if (_fogStatusDepth > 0) _fogStatusDepth--;
         }
 
         internal static bool ShouldSuppressLocalFogSourceStatus(
             CharacterAfflictions afflictions,
             CharacterAfflictions.STATUSTYPE statusType)
         {
-            return false;
+            return GameplayRules.ShouldBlockFogStatus(
+                afflictions.character == Character.localCharacter,
+                afflictions.character.data.isSkeleton,
+                (int)statusType,
+                _fogStatusDepth > 0,
+                ShouldSuppressFogColdDamage());
         }
 
         internal static bool ShouldDisableNightColdFeatureLocally()
         {
-            return false;
+            return IsModEnabled();
+        }
+
+        /// <summary>
+        /// The game's night cold is switched off while the mod is on, so the plug-in applies its own,
+        /// which "Night Cold" switches.
+        /// </summary>
+        private void ApplyNightCold()
+        {
+            Character local = Character.localCharacter;
+            if (!IsModEnabled() || local == null || local.data.dead
+                || !MapHandler.ExistsAndInitialized || DayNightManager.instance == null) return;
+            float rate = GameplayRules.GetNightColdRate(
+                _nightCold.Value,
+                local.data.isSkeleton,
+                (int)Singleton<MapHandler>.Instance.GetCurrentSegment(),
+                DayNightManager.instance.isDay,
+                Ascents.nightColdRate);
+            if (rate > 0f)
+                local.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Cold, rate * Time.deltaTime);
+        }
+
+        /// <summary>
+        /// As host, pays back to each guest the fog cold that the guest's own game adds to its
+        /// character, once a second, through the game's own status RPC.
+        /// </summary>
+        private void PayBackGuestFogCold()
+        {
+            if (!PhotonNetwork.IsMasterClient || !ShouldSuppressFogColdDamage())
+            {
+                _fogColdLedger.Clear();
+                return;
+            }
+            _fogColdSendTimer += Time.deltaTime;
+            bool send = _fogColdSendTimer >= 1f;
+            if (send) _fogColdSendTimer = 0f;
+            HashSet<int> present = new HashSet<int>();
+            foreach (Character character in Character.AllCharacters)
+            {
+                if (character == null || character == Character.localCharacter) continue;
+                PhotonView view = character.refs.view;
+                int actor = view.Owner.ActorNumber;
+                if (character.data.dead)
+                {
+                    _fogColdLedger.Remove(actor);
+                    continue;
+                }
+                present.Add(actor);
+                bool skeleton = character.data.isSkeleton;
+                CharacterAfflictions.STATUSTYPE status = skeleton
+                    ? CharacterAfflictions.STATUSTYPE.Injury : CharacterAfflictions.STATUSTYPE.Cold;
+                float rate = GameplayRules.GetFogDamageRate(
+                    GetFogColdRate(character.Center) / (skeleton ? 8f : 1f),
+                    Ascents.etcDamageMultiplier);
+                float amount = _fogColdLedger.Accumulate(actor, (int)status, rate, Time.deltaTime, send);
+                if (amount <= 0f) continue;
+                float[] deltas = new float[Enum.GetValues(typeof(CharacterAfflictions.STATUSTYPE)).Length];
+                deltas[(int)status] = -amount;
+                view.RPC("RPC_ApplyStatusesFromFloatArray", view.Owner, deltas);
+            }
+            if (send) _fogColdLedger.Retain(present);
+        }
+
+        /// <summary>
+        /// The game's fog cold per second at a point: outside the orb sphere, or below the vertical
+        /// fog; 0 where no fog chills.
+        /// </summary>
+        private float GetFogColdRate(Vector3 point)
+        {
+            OrbFogHandler handler = Singleton<OrbFogHandler>.Instance;
+            FogSphere sphere = handler != null ? handler.sphere : null;
+            if (sphere != null && sphere.ENABLE == 1f
+                && Vector3.Distance(point, sphere.fogPoint) > sphere.currentSize) return 0.0105f;
+            Fog fog = FindVerticalFog();
+            return fog != null && point.y < fog.fogHeight ? fog.amount : 0f;
+        }
+
+        private Fog FindVerticalFog()
+        {
+            if (_verticalFog == null) _verticalFog = FindObjectOfType<Fog>();
+            return _verticalFog;
         }
 
         internal static bool ShouldForceFogCoverageEverywhere()

@@ -45,6 +45,9 @@ namespace BepInEx.Configuration
     {
         public List<ConfigEntryBase> Values { get; } = new List<ConfigEntryBase>();
 
+        public ConfigEntryBase this[string section, string key] =>
+            Values.Find(e => e.Definition.Section == section && e.Definition.Key == key);
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(new ConfigDefinition(section, key), configDescription, defaultValue);
@@ -97,6 +100,8 @@ namespace BepInEx.Configuration
             Definition = definition;
             Description = description;
         }
+
+        public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -111,5 +116,7 @@ namespace BepInEx.Configuration
             get => _value;
             set => _value = Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         }
+
+        public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 }
