@@ -54,6 +54,32 @@ internal static class Program
             Run(1f);
             Console.WriteLine($"Guest outside the sphere, {second} s: Cold {Status(guest, Cold)} after the host's pay-back");
         }
+
+        handler.maxWaitTime = 5f;
+        Set("Fog Delay", 10f);
+        Set("Fog Speed", 2f);
+        LightCampfire(Segment.Tropics);
+        Run(9f);
+        Orb(handler, "9 s after the campfire");
+        Run(2f);
+        Orb(handler, "11 s after the campfire");
+        Set("Enable Mod", false);
+        LightCampfire(Segment.Alpine);
+        Run(6f);
+        Orb(handler, "6 s after the next campfire, with the game's own wait of " + handler.maxWaitTime + " s");
+        Set("Enable Mod", true);
+    }
+
+    private static void LightCampfire(Segment next)
+    {
+        Campfire campfire = new GameObject("Campfire", typeof(Campfire)).GetComponent<Campfire>();
+        campfire.advanceToSegment = next;
+        campfire.Light_Rpc(true);
+    }
+
+    private static void Orb(OrbFogHandler handler, string when)
+    {
+        Console.WriteLine($"Orb fog {when}: {(handler.isMoving ? "moving" : "waiting")}, size {handler.currentSize:0.0}, speed {handler.speed}");
     }
 
     private static Character AddCharacter(string name, Player owner)

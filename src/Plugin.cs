@@ -44,6 +44,10 @@ namespace FogColdControl
         private readonly StatusCompensationLedger _fogColdLedger = new StatusCompensationLedger();
         private float _fogColdSendTimer;
         private Fog _verticalFog;
+        private OrbFogHandler _fogHandler;
+        private int _fogOrigin = -1;
+        private float _fogDelayTimer;
+        private readonly FogSpeedSamples _guestFogSpeed = new FogSpeedSamples();
 
         private void Awake()
         {
@@ -73,6 +77,7 @@ namespace FogColdControl
         {
             ApplyNightCold();
             PayBackGuestFogCold();
+            ControlOrbFog();
         }
 
         internal static void LogInfo(string message)
@@ -199,24 +204,64 @@ namespace FogColdControl
 
         internal static bool ShouldForceFogCoverageEverywhere()
         {
-            return false;
+            return IsModEnabled();
         }
 
         internal static bool ShouldBlockVanillaOrbFogWait(OrbFogHandler handler)
         {
-            return false;
+            // Offline, Photon counts this game as the master client.
+            return IsModEnabled() && PhotonNetwork.IsMasterClient;
         }
 
         internal static void NotifyFogHandlerChanged(OrbFogHandler handler)
         {
+            Plugin plugin = Instance;
+            if (plugin == null) return;
+            plugin._fogHandler = handler;
+            if (handler.currentID == plugin._fogOrigin) return;
+            plugin._fogOrigin = handler.currentID;
+            plugin._fogDelayTimer = 0f;
+            plugin._guestFogSpeed.Reset();
         }
 
         internal static void NotifyCampfireLit(Campfire campfire)
         {
+            if (Instance == null) return;
+            Instance._fogDelayTimer = 0f;
+            LogInfo("[Fog&ColdControl] Campfire lit: the fog delay restarts for " + campfire.advanceToSegment + ".");
         }
 
         internal static void NotifyGuestFogSnapshot(OrbFogHandler handler, float size, bool moving)
         {
+            if (Instance != null && !PhotonNetwork.IsMasterClient)
+                Instance._guestFogSpeed.Observe(handler.currentID, size, moving, PhotonNetwork.Time);
+        }
+
+        /// <summary>
+        /// In place of the game's wait, the host starts the orb fog after "Fog Delay" seconds
+        /// (standing still while the players rest) and moves it at "Fog Speed".
+        /// </summary>
+        private void ControlOrbFog()
+        {
+            OrbFogHandler handler = _fogHandler;
+            if (handler == null || !ShouldBlockVanillaOrbFogWait(handler)) return;
+            if (!handler.isMoving && !handler.hasArrived)
+            {
+                if (!handler.PlayersAreResting) _fogDelayTimer += Time.deltaTime;
+                if (_fogDelayTimer < _fogDelay.Value) return;
+                _fogDelayTimer = 0f;
+                handler.photonView.RPC("StartMovingRPC", RpcTarget.All);
+            }
+            if (handler.isMoving) handler.speed = _fogSpeed.Value;
+        }
+
+        /// <summary>The host's own speed while the fog moves; a guest's, from the host's snapshots.</summary>
+        internal bool TryGetFogSpeed(OrbFogHandler handler, out float speed)
+        {
+            if (!PhotonNetwork.IsMasterClient)
+                return _guestFogSpeed.TryGetSpeed(handler.currentID, PhotonNetwork.Time, out speed);
+            speed = handler.speed;
+            return handler.isMoving;
         }
 
         internal static void NotifyWeatherTransition(WindChillZone zone)
