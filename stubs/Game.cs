@@ -1,10 +1,9 @@
 // Stand-in for the game's own types, as a publicized game assembly shows them, and for its Zorro
 // libraries. The vanilla methods that the plug-in patches keep the small piece of game behaviour
-// that the patch changes; small ones are kept from inlining so that Harmony can patch them.
+// that the patch changes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
@@ -25,10 +24,8 @@ namespace Zorro.Settings.UI
     {
         public Slider slider;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Setup(object setting) => slider.wholeNumbers = true;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetFormattedString(float value) => value.ToString("0", CultureInfo.InvariantCulture);
     }
 }
@@ -54,8 +51,8 @@ public static class LocalizedText
 public static class Ascents
 {
     public static int currentAscent;
-    public static bool fogEnabled { [MethodImpl(MethodImplOptions.NoInlining)] get => currentAscent >= 0; }
-    public static bool isNightCold { [MethodImpl(MethodImplOptions.NoInlining)] get => currentAscent >= 5; }
+    public static bool fogEnabled => currentAscent >= 0;
+    public static bool isNightCold => currentAscent >= 5;
     public static float nightColdRate => 0.005f;
     public static float etcDamageMultiplier { get; set; } = 1f;
 }
@@ -165,7 +162,6 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
     public FogSphere sphere;
     public PhotonView photonView;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() => photonView = GetComponent<PhotonView>();
 
     private void Update()
@@ -176,7 +172,6 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         else WaitToMove();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void WaitToMove()
     {
         if (!PlayersAreResting) currentWaitTime += Time.deltaTime;
@@ -191,7 +186,6 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         isMoving = false;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetFogOrigin(int id)
     {
         currentID = id;
@@ -199,14 +193,14 @@ public class OrbFogHandler : Singleton<OrbFogHandler>
         currentWaitTime = 0f;
     }
 
-    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
+    [PunRPC]
     public void RPCA_SyncFog(float s, bool moving)
     {
         currentSize = s;
         isMoving = moving;
     }
 
-    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
+    [PunRPC]
     public void RPC_InitFog(int originId, float s, bool arrived, bool moving, PhotonMessageInfo info)
     {
         currentID = originId;
@@ -252,7 +246,7 @@ public class Campfire : MonoBehaviour
     public Segment advanceToSegment;
     public bool lit;
 
-    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
+    [PunRPC]
     public void Light_Rpc(bool updateSegment)
     {
         lit = true;
@@ -271,7 +265,7 @@ public class WindChillZone : MonoBehaviour
     public bool windActive, localCharacterInsideBounds;
     public float untilSwitch;
 
-    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
+    [PunRPC]
     public void RPCA_ToggleWind(bool set, Vector3 windDir, float untilSwitch)
     {
         windActive = set;

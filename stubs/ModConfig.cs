@@ -1,7 +1,6 @@
 // Stand-in for the optional PEAKLib.ModConfig plug-in: one setting per BepInEx entry, and a menu that
 // lays out a row per setting (from GetDisplayName) and a tab per section (from GetCategory).
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
@@ -20,10 +19,8 @@ namespace PEAKLib.ModConfig
         public BepInExSetting(ConfigEntryBase entry) => ConfigBase = entry;
         public ConfigEntryBase ConfigBase { get; }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetDisplayName() => ConfigBase.Definition.Key;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetCategory() => ConfigBase.Definition.Section;
     }
 }
