@@ -4,6 +4,7 @@ using System;
 using FogColdControl;
 using Photon.Pun;
 using Photon.Realtime;
+using TMPro;
 using UnityEngine;
 using static CharacterAfflictions.STATUSTYPE;
 
@@ -20,6 +21,9 @@ internal static class Program
         handler.sphere = new GameObject("FogSphere", typeof(FogSphere)).GetComponent<FogSphere>();
         MapHandler map = new GameObject("Map", typeof(MapHandler)).GetComponent<MapHandler>();
         map.currentSegment = Segment.Beach;
+        foreach (Biome.BiomeType biome in new[] { Biome.BiomeType.Shore, Biome.BiomeType.Tropics, Biome.BiomeType.Alpine, Biome.BiomeType.Volcano })
+            map.biomes.Add(biome);
+        map.segments = map.biomes.ConvertAll(biome => new MapHandler.MapSegment { biome = biome }).ToArray();
         DayNightManager dayNight = new GameObject("DayNight", typeof(DayNightManager)).GetComponent<DayNightManager>();
 
         _plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -61,13 +65,24 @@ internal static class Program
         LightCampfire(Segment.Tropics);
         Run(9f);
         Orb(handler, "9 s after the campfire");
+        Hud("as host, while the fog waits");
         Run(2f);
         Orb(handler, "11 s after the campfire");
+        Hud("as host, while the fog moves");
         Set("Enable Mod", false);
         LightCampfire(Segment.Alpine);
         Run(6f);
         Orb(handler, "6 s after the next campfire, with the game's own wait of " + handler.maxWaitTime + " s");
         Set("Enable Mod", true);
+
+        PhotonNetwork.LocalPlayer.IsMasterClient = false;
+        for (int second = 0; second <= 6; second++)
+        {
+            handler.RPCA_SyncFog(300f - 1.5f * second, true);
+            Run(1f);
+        }
+        Hud("as a guest, after 7 of the master's snapshots losing 1.5 a second");
+        PhotonNetwork.LocalPlayer.IsMasterClient = true;
     }
 
     private static void LightCampfire(Segment next)
@@ -80,6 +95,19 @@ internal static class Program
     private static void Orb(OrbFogHandler handler, string when)
     {
         Console.WriteLine($"Orb fog {when}: {(handler.isMoving ? "moving" : "waiting")}, size {handler.currentSize:0.0}, speed {handler.speed}");
+    }
+
+    private static void Hud(string when)
+    {
+        Console.WriteLine("HUD " + when + ":");
+        foreach (Canvas canvas in UnityEngine.Object.FindObjectsOfType<Canvas>())
+        {
+            foreach (TMP_Text text in canvas.GetComponentsInChildren<TMP_Text>())
+            {
+                Transform parent = text.transform.parent;
+                Console.WriteLine($"  {text.text} at {text.rectTransform.anchoredPosition} in {parent.name} at {(parent as RectTransform)?.anchoredPosition} x{parent.localScale.x:0.00}");
+            }
+        }
     }
 
     private static Character AddCharacter(string name, Player owner)

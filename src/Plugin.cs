@@ -48,6 +48,9 @@ namespace FogColdControl
         private int _fogOrigin = -1;
         private float _fogDelayTimer;
         private readonly FogSpeedSamples _guestFogSpeed = new FogSpeedSamples();
+        private GameObject _hudCanvas;
+        private RectTransform _hudPanel;
+        private readonly List<TextMeshProUGUI> _hudModules = new List<TextMeshProUGUI>();
 
         private void Awake()
         {
@@ -60,6 +63,11 @@ namespace FogColdControl
             _uiX = BindFloat("HUD", "UI X", 0f, 0f, 3840f);
             _uiY = BindFloat("HUD", "UI Y", 0f, 0f, 2160f);
             _uiScale = BindFloat("HUD", "UI Scale", 0.9f, 0.5f, 2.5f);
+            _hudCanvas = new GameObject("Fog&ColdControl HUD");
+            _hudCanvas.AddComponent<Canvas>();
+            _hudPanel = (RectTransform)new GameObject("Panel", typeof(RectTransform)).transform;
+            _hudPanel.SetParent(_hudCanvas.transform, false);
+            for (int i = 0; i < 5; i++) _hudModules.Add(AddHudText(_hudPanel));
             new Harmony(PluginGuid).PatchAll();
             LogInfo("[Fog&ColdControl] Loaded.");
         }
@@ -78,6 +86,111 @@ namespace FogColdControl
             ApplyNightCold();
             PayBackGuestFogCold();
             ControlOrbFog();
+            UpdateHud();
+        }
+
+        private static TextMeshProUGUI AddHudText(Transform parent)
+        {
+            GameObject gameObject = new GameObject("Text", typeof(RectTransform));
+            gameObject.transform.SetParent(parent, false);
+            TextMeshProUGUI text = gameObject.AddComponent<TextMeshProUGUI>();
+            text.fontSize = 20f;
+            return text;
+        }
+
+        private static bool IsChinese()
+        {
+            return LocalizedText.CURRENT_LANGUAGE == LocalizedText.Language.SimplifiedChinese;
+        }
+
+        private static string Label(string english, string chinese)
+        {
+            return IsChinese() ? chinese : english;
+        }
+
+        private void UpdateHud()
+        {
+            Character local = Character.localCharacter;
+            OrbFogHandler handler = Singleton<OrbFogHandler>.Instance;
+            Fog fog = handler == null ? FindVerticalFog() : null;
+            List<string> texts = IsModEnabled() && local != null && (handler != null || fog != null)
+                ? BuildHudTexts(local, handler, fog) : null;
+            _hudPanel.gameObject.SetActive(texts != null && PlaceHud(texts));
+        }
+
+        /// <summary>The modules' texts in order: state, distance, ETA, then speed and next biome where known.</summary>
+        private List<string> BuildHudTexts(Character local, OrbFogHandler handler, Fog fog)
+        {
+            // The vertical fog only rises, at no speed that the game gives.
+            bool moving = true;
+            bool arrived = false;
+            float distance;
+            float speed = 0f;
+            if (handler != null)
+            {
+                moving = handler.isMoving;
+                arrived = handler.hasArrived;
+                distance = Math.Max(0f, handler.currentSize - Vector3.Distance(local.Center, handler.sphere.fogPoint));
+                if (!TryGetFogSpeed(handler, out speed)) speed = 0f;
+            }
+            else if (!GameplayRules.TryGetVerticalHazardDistance(local.Center.y, fog.fogHeight, out distance))
+            {
+                return null;
+            }
+
+            string state = arrived ? Label("Fog arrived", "雾气已抵达")
+                : moving ? Label("Fog rising", "雾气上涨中") : Label("Fog waiting", "雾气等待中");
+            if (!moving && !arrived && ShouldBlockVanillaOrbFogWait(handler))
+                state += " " + HudNumericText.Compact(FogEtaText.Format(_fogDelay.Value - _fogDelayTimer));
+            float eta;
+            List<string> texts = new List<string>
+            {
+                state,
+                Label("Distance ", "距离 ")
+                    + HudNumericText.Compact(distance.ToString("0", CultureInfo.InvariantCulture)) + "m",
+                Label("ETA ", "预计 ")
+                    + HudNumericText.Compact(FogEtaText.FormatOrUnknown(FogEtaText.TryEstimate(distance, speed, out eta), eta))
+            };
+            if (GameplayRules.ShouldShowMovingFogSpeed(moving, Time.timeScale <= 0f, arrived, speed))
+            {
+                texts.Add(Label("Speed ", "速度 ")
+                    + HudNumericText.Compact(speed.ToString("0.00", CultureInfo.InvariantCulture)) + "/s");
+            }
+            MapHandler map = Singleton<MapHandler>.Instance;
+            Biome.BiomeType biome;
+            if (map != null && NextBiomeResolver.TryGetNextBiome(map, map.GetCurrentSegment(), out biome))
+                texts.Add(Label("Next ", "下一区域 ") + biome);
+            return texts;
+        }
+
+        /// <summary>Lays the modules out in a row and fits the panel on the canvas, which spans the screen.</summary>
+        private bool PlaceHud(List<string> texts)
+        {
+            const float ModuleHeight = 32f;
+            float[] widths = new float[texts.Count];
+            for (int i = 0; i < _hudModules.Count; i++)
+            {
+                _hudModules[i].gameObject.SetActive(i < texts.Count);
+                if (i >= texts.Count) continue;
+                _hudModules[i].text = texts[i];
+                widths[i] = _hudModules[i].preferredWidth;
+            }
+            float width, height, scale, x, y;
+            HudModuleLayout.Placement[] placements =
+                HudModuleLayout.Arrange(widths, false, 16f, ModuleHeight, 12f, 6f, out width, out height);
+            for (int i = 0; i < placements.Length; i++)
+            {
+                _hudModules[i].rectTransform.anchoredPosition = new Vector2(placements[i].X, placements[i].Y);
+                _hudModules[i].rectTransform.sizeDelta = new Vector2(placements[i].Width, ModuleHeight);
+            }
+            if (!HudPanelLayout.TryFit(
+                Screen.width, Screen.height, width, height,
+                _uiScale.Value, _uiX.Value, _uiY.Value,
+                out scale, out x, out y)) return false;
+            _hudPanel.sizeDelta = new Vector2(width, height);
+            _hudPanel.anchoredPosition = new Vector2(x, y);
+            _hudPanel.localScale = Vector3.one * scale;
+            return true;
         }
 
         internal static void LogInfo(string message)

@@ -55,6 +55,7 @@ namespace UnityEngine
     /// <summary>The engine's frame loop: each Step is one frame.</summary>
     public static class EngineLoop
     {
+        internal static readonly List<GameObject> Scene = new List<GameObject>();
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
 
         public static void Step(float deltaTime)
@@ -77,6 +78,7 @@ namespace UnityEngine
         /// <summary>Unloads the scene: every live object is gone.</summary>
         public static void Reset()
         {
+            Scene.Clear();
             Live.Clear();
             Time.time = 0f;
             Time.timeScale = 1f;
@@ -90,7 +92,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            EngineLoop.Live.SelectMany(b => b.gameObject.components).OfType<T>().Distinct().ToArray();
+            EngineLoop.Scene.Where(g => g.activeSelf).SelectMany(g => g.components).OfType<T>().ToArray();
     }
 
     public class GameObject : Object
@@ -102,6 +104,7 @@ namespace UnityEngine
         public GameObject(string name = "GameObject", params Type[] components)
         {
             this.name = name;
+            EngineLoop.Scene.Add(this);
             transform = components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
             Attach(transform);
             foreach (Type type in components.Where(t => t != typeof(RectTransform))) AddComponent(type);

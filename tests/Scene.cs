@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using FogColdControl;
 using HarmonyLib;
 using Photon.Pun;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -45,6 +48,13 @@ namespace FogColdControl.Tests
             return character.refs.afflictions.GetCurrentStatus(status);
         }
 
+        /// <summary>The texts that the plug-in shows on its HUD canvas.</summary>
+        protected static List<TMP_Text> HudTexts()
+        {
+            return UnityEngine.Object.FindObjectsOfType<Canvas>()
+                .SelectMany(canvas => canvas.GetComponentsInChildren<TMP_Text>()).ToList();
+        }
+
         public void Dispose()
         {
             new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
@@ -54,6 +64,8 @@ namespace FogColdControl.Tests
             PhotonNetwork.Time = 0d;
             Ascents.currentAscent = 0;
             LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
+            Screen.width = 1920;
+            Screen.height = 1080;
         }
     }
 }
