@@ -83,6 +83,27 @@ internal static class Program
         }
         Hud("as a guest, after 7 of the master's snapshots losing 1.5 a second");
         PhotonNetwork.LocalPlayer.IsMasterClient = true;
+
+        WindChillZone zone = new GameObject("StormZone", typeof(PhotonView), typeof(WindChillZone)).GetComponent<WindChillZone>();
+        GameObject storm = new GameObject("StormVisual", typeof(StormVisual));
+        storm.GetComponent<StormVisual>().stormType = StormVisual.StormType.Snow;
+        storm.transform.SetParent(zone.transform);
+        zone.localCharacterInsideBounds = true;
+        zone.GetComponent<PhotonView>().RPC("RPCA_ToggleWind", RpcTarget.All, true, Vector3.zero, 30f);
+        Run(0.1f);
+        Weather("as the snowstorm switches on");
+        Run(5f);
+        Weather("5 s later");
+        zone.GetComponent<PhotonView>().RPC("RPCA_ToggleWind", RpcTarget.All, false, Vector3.zero, 20f);
+        Run(0.1f);
+        Weather("as it switches off");
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.SimplifiedChinese;
+        Run(0.1f);
+        Weather("in Chinese");
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
+        zone.localCharacterInsideBounds = false;
+        Run(0.1f);
+        Weather("outside the zone");
     }
 
     private static void LightCampfire(Segment next)
@@ -108,6 +129,12 @@ internal static class Program
                 Console.WriteLine($"  {text.text} at {text.rectTransform.anchoredPosition} in {parent.name} at {(parent as RectTransform)?.anchoredPosition} x{parent.localScale.x:0.00}");
             }
         }
+    }
+
+    private static void Weather(string when)
+    {
+        TMP_Text line = Array.Find(UnityEngine.Object.FindObjectsOfType<TMP_Text>(), text => text.transform.parent.GetComponent<Canvas>() != null);
+        Console.WriteLine($"Weather line {when}: " + (line == null ? "(none)" : $"{line.text} at {line.rectTransform.anchoredPosition} x{line.transform.localScale.x:0.00}"));
     }
 
     private static Character AddCharacter(string name, Player owner)

@@ -51,6 +51,12 @@ namespace FogColdControl
         private GameObject _hudCanvas;
         private RectTransform _hudPanel;
         private readonly List<TextMeshProUGUI> _hudModules = new List<TextMeshProUGUI>();
+        private TextMeshProUGUI _weatherLine;
+        private WindChillZone _weatherZone;
+        private WeatherHazardKind _weatherKind;
+        private bool _weatherIncoming;
+        private float _weatherUntilSwitch;
+        private double _weatherSentAt;
 
         private void Awake()
         {
@@ -68,6 +74,7 @@ namespace FogColdControl
             _hudPanel = (RectTransform)new GameObject("Panel", typeof(RectTransform)).transform;
             _hudPanel.SetParent(_hudCanvas.transform, false);
             for (int i = 0; i < 5; i++) _hudModules.Add(AddHudText(_hudPanel));
+            _weatherLine = AddHudText(_hudCanvas.transform);
             new Harmony(PluginGuid).PatchAll();
             LogInfo("[Fog&ColdControl] Loaded.");
         }
@@ -87,6 +94,7 @@ namespace FogColdControl
             PayBackGuestFogCold();
             ControlOrbFog();
             UpdateHud();
+            UpdateWeatherLine();
         }
 
         private static TextMeshProUGUI AddHudText(Transform parent)
@@ -379,6 +387,61 @@ namespace FogColdControl
 
         internal static void NotifyWeatherTransition(WindChillZone zone)
         {
+            Plugin plugin = Instance;
+            if (plugin == null) return;
+            StormVisual visual = zone.GetComponentInChildren<StormVisual>();
+            StormVisual.StormType? type = visual != null ? visual.stormType : (StormVisual.StormType?)null;
+            plugin._weatherZone = zone;
+            plugin._weatherKind = type == StormVisual.StormType.Wind ? WeatherHazardKind.Wind
+                : type == StormVisual.StormType.Snow ? WeatherHazardKind.Snow
+                : type == StormVisual.StormType.Rain ? WeatherHazardKind.Rain
+                : WeatherHazardKind.None;
+            plugin._weatherIncoming = !zone.windActive;
+            plugin._weatherUntilSwitch = zone.untilSwitch;
+            plugin._weatherSentAt = PhotonNetwork.Time;
+        }
+
+        /// <summary>
+        /// While the local player is inside the last storm zone that switched, a line says when the
+        /// storm arrives or ends.
+        /// </summary>
+        private void UpdateWeatherLine()
+        {
+            string prefix, timer, suffix;
+            WindChillZone zone = _weatherZone;
+            _weatherLine.gameObject.SetActive(
+                IsModEnabled() && zone != null && zone.localCharacterInsideBounds
+                && WeatherWarningText.TryFormat(
+                    _weatherKind,
+                    GameplayRules.GetWeatherRemaining(_weatherUntilSwitch, _weatherSentAt, PhotonNetwork.Time, Time.timeScale),
+                    _weatherIncoming,
+                    IsChinese(),
+                    out prefix,
+                    out timer,
+                    out suffix)
+                && PlaceWeatherLine(prefix, HudNumericText.Compact(timer), suffix));
+        }
+
+        private bool PlaceWeatherLine(string prefix, string timer, string suffix)
+        {
+            string line = prefix + timer + suffix;
+            float height = _weatherLine.GetPreferredValues(line).y;
+            float width, scale, center;
+            Rect safeArea = Screen.safeArea;
+            if (!WeatherWarningLayout.TryFitLine(
+                    _weatherLine.GetPreferredValues(prefix).x,
+                    _weatherLine.GetPreferredValues(timer).x,
+                    _weatherLine.GetPreferredValues(suffix).x,
+                    safeArea.width,
+                    out width,
+                    out scale)
+                || !WeatherWarningLayout.TryGetCenterY(safeArea.yMin, safeArea.yMax, height * scale, null, out center))
+                return false;
+            _weatherLine.text = line;
+            _weatherLine.rectTransform.sizeDelta = new Vector2(width / scale, height);
+            _weatherLine.rectTransform.localScale = Vector3.one * scale;
+            _weatherLine.rectTransform.anchoredPosition = new Vector2(safeArea.center.x, center);
+            return true;
         }
 
         internal static bool TryGetLocalizedModConfigSettingName(object setting, out string name)
