@@ -1,11 +1,14 @@
 // The host's part and no more: makes the scene as the game does, adds the plug-in as BepInEx's
 // chain-loader does, runs frames through the engine stand-in and prints what the plug-in does.
 using System;
+using BepInEx.Configuration;
 using FogColdControl;
+using PEAKLib.ModConfig.Components;
 using Photon.Pun;
 using Photon.Realtime;
 using TMPro;
 using UnityEngine;
+using Zorro.Settings.UI;
 using static CharacterAfflictions.STATUSTYPE;
 
 internal static class Program
@@ -104,6 +107,21 @@ internal static class Program
         zone.localCharacterInsideBounds = false;
         Run(0.1f);
         Weather("outside the zone");
+
+        ModSettingsMenu menu = new GameObject("ModConfigMenu", typeof(ModSettingsMenu)).GetComponent<ModSettingsMenu>();
+        ConfigFile otherMod = new ConfigFile();
+        otherMod.Bind("General", "Other Float", 1f, "another mod's setting");
+        menu.configs.Add(_plugin.Config);
+        menu.configs.Add(otherMod);
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.SimplifiedChinese;
+        menu.ShowSettings();
+        Run(0.1f);
+        Menu(menu, "opened in Chinese");
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
+        Run(0.1f);
+        Menu(menu, "after switching to English");
+        foreach (FloatSettingUI row in menu.GetComponentsInChildren<FloatSettingUI>())
+            Console.WriteLine($"  {row.name}: 0.35 reads {row.GetFormattedString(0.35f)}, whole-number slider {row.slider.wholeNumbers}");
     }
 
     private static void LightCampfire(Segment next)
@@ -135,6 +153,13 @@ internal static class Program
     {
         TMP_Text line = Array.Find(UnityEngine.Object.FindObjectsOfType<TMP_Text>(), text => text.transform.parent.GetComponent<Canvas>() != null);
         Console.WriteLine($"Weather line {when}: " + (line == null ? "(none)" : $"{line.text} at {line.rectTransform.anchoredPosition} x{line.transform.localScale.x:0.00}"));
+    }
+
+    private static void Menu(ModSettingsMenu menu, string when)
+    {
+        Console.WriteLine($"ModConfig menu {when}:");
+        Console.WriteLine("  rows: " + string.Join(", ", menu.m_spawnedCells.ConvertAll(cell => cell.m_text.text)));
+        Console.WriteLine("  tabs: " + string.Join(", ", Array.ConvertAll(menu.GetComponentsInChildren<ModdedTABSButton>(), tab => tab.GetComponent<TMP_Text>().text)));
     }
 
     private static Character AddCharacter(string name, Player owner)

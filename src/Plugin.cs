@@ -57,6 +57,22 @@ namespace FogColdControl
         private bool _weatherIncoming;
         private float _weatherUntilSwitch;
         private double _weatherSentAt;
+        private LocalizedText.Language _language;
+        private object _pendingModConfigMenu;
+
+        private static readonly Dictionary<string, string> ChineseNames = new Dictionary<string, string>
+        {
+            { "Basic", "基础" },
+            { "HUD", "界面" },
+            { "Enable Mod", "启用模组" },
+            { "Suppress Fog Cold", "阻止雾气寒冷" },
+            { "Night Cold", "夜间寒冷" },
+            { "Fog Speed", "雾气速度" },
+            { "Fog Delay", "雾气延迟" },
+            { "UI X", "界面 X" },
+            { "UI Y", "界面 Y" },
+            { "UI Scale", "界面缩放" }
+        };
 
         private void Awake()
         {
@@ -75,6 +91,7 @@ namespace FogColdControl
             _hudPanel.SetParent(_hudCanvas.transform, false);
             for (int i = 0; i < 5; i++) _hudModules.Add(AddHudText(_hudPanel));
             _weatherLine = AddHudText(_hudCanvas.transform);
+            _language = LocalizedText.CURRENT_LANGUAGE;
             new Harmony(PluginGuid).PatchAll();
             LogInfo("[Fog&ColdControl] Loaded.");
         }
@@ -95,6 +112,7 @@ namespace FogColdControl
             ControlOrbFog();
             UpdateHud();
             UpdateWeatherLine();
+            LocalizeModConfigMenu();
         }
 
         private static TextMeshProUGUI AddHudText(Transform parent)
@@ -444,30 +462,71 @@ namespace FogColdControl
             return true;
         }
 
+        private static string LocalizeName(string english)
+        {
+            string chinese;
+            return IsChinese() && ChineseNames.TryGetValue(english, out chinese) ? chinese : english;
+        }
+
+        /// <summary>
+        /// The ModConfig setting's entry where it is one of this plug-in's, read through ModConfig's
+        /// setting interface, which may be internal.
+        /// </summary>
+        private static ConfigEntryBase GetOwnConfigEntry(object setting)
+        {
+            Type type = AccessTools.TypeByName(ModConfigPatchTypes.SettingInterfaceName);
+            if (Instance == null || type == null || !type.IsInstanceOfType(setting)) return null;
+            ConfigEntryBase entry = type.GetProperty("ConfigBase").GetValue(setting, null) as ConfigEntryBase;
+            return entry != null && Instance.Config.Values.Contains(entry) ? entry : null;
+        }
+
         internal static bool TryGetLocalizedModConfigSettingName(object setting, out string name)
         {
-            name = null;
-            return false;
+            ConfigEntryBase entry = GetOwnConfigEntry(setting);
+            name = entry != null ? LocalizeName(entry.Definition.Key) : null;
+            return entry != null;
         }
 
         internal static bool TryGetLocalizedModConfigCategoryName(object setting, out string name)
         {
-            name = null;
-            return false;
+            ConfigEntryBase entry = GetOwnConfigEntry(setting);
+            name = entry != null ? LocalizeName(entry.Definition.Section) : null;
+            return entry != null;
         }
 
         internal static bool IsModConfigFloatSetting(object setting)
         {
-            return false;
+            return GetOwnConfigEntry(setting) is ConfigEntry<float>;
         }
 
+        /// <summary>Each English and Chinese key and section name, to its name in the current language.</summary>
         internal static Dictionary<string, string> BuildModConfigUiTextMap()
         {
-            return new Dictionary<string, string>();
+            Dictionary<string, string> map = new Dictionary<string, string>();
+            foreach (KeyValuePair<string, string> name in ChineseNames)
+                map[name.Key] = map[name.Value] = LocalizeName(name.Key);
+            return map;
         }
 
         internal void ScheduleModConfigUiLocalization(object menu)
         {
+            _pendingModConfigMenu = menu;
+        }
+
+        /// <summary>
+        /// The menu builds its rows after the patched method returns, so a scheduled menu is
+        /// localized on the next frame; the open menu is localized again when the language changes.
+        /// </summary>
+        private void LocalizeModConfigMenu()
+        {
+            if (_pendingModConfigMenu != null)
+            {
+                ModConfigMenuUiLocalizer.Localize(_pendingModConfigMenu);
+                _pendingModConfigMenu = null;
+            }
+            if (_language == LocalizedText.CURRENT_LANGUAGE) return;
+            _language = LocalizedText.CURRENT_LANGUAGE;
+            ModConfigMenuUiLocalizer.Localize(ModConfigMenuUiLocalizer.ResolveMenuInstance());
         }
     }
 
@@ -1200,7 +1259,7 @@ namespace FogColdControl
         internal const string MenuTypeName =
             "PEAKLib.ModConfig.Components.ModSettingsMenu";
         private const string FloatSettingUiTypeName = "Zorro.Settings.UI.FloatSettingUI";
-        private const string SettingInterfaceName = "PEAKLib.ModConfig.IBepInExProperty";
+        internal const string SettingInterfaceName = "PEAKLib.ModConfig.IBepInExProperty";
 
         internal static List<MethodBase> ResolveMenuRefreshMethods()
         {
