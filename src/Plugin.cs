@@ -48,7 +48,6 @@ namespace FogColdControl
         private int _fogOrigin = -1;
         private float _fogDelayTimer;
         private readonly FogSpeedSamples _guestFogSpeed = new FogSpeedSamples();
-        private GameObject _hudCanvas;
         private RectTransform _hudPanel;
         private readonly List<TextMeshProUGUI> _hudModules = new List<TextMeshProUGUI>();
         private TextMeshProUGUI _weatherLine;
@@ -85,12 +84,13 @@ namespace FogColdControl
             _uiX = BindFloat("HUD", "UI X", 0f, 0f, 3840f);
             _uiY = BindFloat("HUD", "UI Y", 0f, 0f, 2160f);
             _uiScale = BindFloat("HUD", "UI Scale", 0.9f, 0.5f, 2.5f);
-            _hudCanvas = new GameObject("Fog&ColdControl HUD");
-            _hudCanvas.AddComponent<Canvas>();
-            _hudPanel = (RectTransform)new GameObject("Panel", typeof(RectTransform)).transform;
-            _hudPanel.SetParent(_hudCanvas.transform, false);
+            GameObject canvas = new GameObject("Fog&ColdControl HUD");
+            canvas.AddComponent<Canvas>();
+            DontDestroyOnLoad(canvas);
+            _hudPanel = AddRect("Panel", canvas.transform);
             for (int i = 0; i < 5; i++) _hudModules.Add(AddHudText(_hudPanel));
-            _weatherLine = AddHudText(_hudCanvas.transform);
+            _weatherLine = AddHudText(canvas.transform);
+            _weatherLine.rectTransform.pivot = new Vector2(0.5f, 0.5f);
             _language = LocalizedText.CURRENT_LANGUAGE;
             new Harmony(PluginGuid).PatchAll();
             LogInfo("[Fog&ColdControl] Loaded.");
@@ -115,11 +115,18 @@ namespace FogColdControl
             LocalizeModConfigMenu();
         }
 
+        private static RectTransform AddRect(string name, Transform parent)
+        {
+            RectTransform rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            rect.SetParent(parent, false);
+            // Anchored at the bottom-left corner, from which the layout rules measure.
+            rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.zero;
+            return rect;
+        }
+
         private static TextMeshProUGUI AddHudText(Transform parent)
         {
-            GameObject gameObject = new GameObject("Text", typeof(RectTransform));
-            gameObject.transform.SetParent(parent, false);
-            TextMeshProUGUI text = gameObject.AddComponent<TextMeshProUGUI>();
+            TextMeshProUGUI text = AddRect("Text", parent).gameObject.AddComponent<TextMeshProUGUI>();
             text.fontSize = 20f;
             return text;
         }

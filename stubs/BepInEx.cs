@@ -69,7 +69,7 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) =>
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) =>
             AcceptableValues = acceptableValues;
     }
 
@@ -80,15 +80,11 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        private readonly T _min, _max;
+        public AcceptableValueRange(T minValue, T maxValue) { _min = minValue; _max = maxValue; }
 
-        public override object Clamp(object value)
-        {
-            T v = (T)value;
-            return v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
-        }
+        public override object Clamp(object value) =>
+            ((T)value).CompareTo(_min) < 0 ? _min : ((T)value).CompareTo(_max) > 0 ? _max : value;
     }
 
     public abstract class ConfigEntryBase

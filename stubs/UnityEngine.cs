@@ -12,6 +12,7 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public static Vector2 zero => new Vector2(0f, 0f);
         public override string ToString() => $"({x:0.0}, {y:0.0})";
     }
 
@@ -43,7 +44,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime, time, timeScale = 1f;
+        public static float deltaTime, timeScale = 1f;
     }
 
     public static class Screen
@@ -56,16 +57,14 @@ namespace UnityEngine
     public static class EngineLoop
     {
         internal static readonly List<GameObject> Scene = new List<GameObject>();
-        internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
 
         public static void Step(float deltaTime)
         {
             Time.deltaTime = deltaTime * Time.timeScale;
-            Time.time += Time.deltaTime;
             PhotonNetwork.Time += deltaTime;
-            foreach (MonoBehaviour behaviour in Live.ToArray())
+            foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
             {
-                if (!behaviour.enabled || !behaviour.gameObject.activeSelf) continue;
+                if (!behaviour.enabled) continue;
                 if (!behaviour.started)
                 {
                     behaviour.started = true;
@@ -79,15 +78,15 @@ namespace UnityEngine
         public static void Reset()
         {
             Scene.Clear();
-            Live.Clear();
-            Time.time = 0f;
-            Time.timeScale = 1f;
         }
     }
 
     public class Object
     {
         public string name;
+
+        /// <summary>The stand-in has no scenes to unload.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
@@ -118,11 +117,7 @@ namespace UnityEngine
         {
             Component component = (Component)Activator.CreateInstance(type);
             Attach(component);
-            if (component is MonoBehaviour behaviour)
-            {
-                EngineLoop.Live.Add(behaviour);
-                behaviour.Call("Awake");
-            }
+            (component as MonoBehaviour)?.Call("Awake");
             return component;
         }
 
@@ -171,7 +166,7 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 anchoredPosition, sizeDelta;
+        public Vector2 anchoredPosition, sizeDelta, anchorMin, anchorMax, pivot;
     }
 
     public class Behaviour : Component

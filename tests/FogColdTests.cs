@@ -22,7 +22,7 @@ namespace FogColdControl.Tests
             Run(1f);
             Assert.Equal(0f, Status(Local, status));
 
-            Plugin.Config["Basic", "Suppress Fog Cold"].BoxedValue = false;
+            Set("Suppress Fog Cold", false);
             Run(1f);
             Assert.Equal(skeleton ? 0.0105f / 8f : 0.0105f, Status(Local, status), 5);
         }
@@ -35,7 +35,7 @@ namespace FogColdControl.Tests
             Run(1f);
             Assert.Equal(0f, Status(Local, Cold));
 
-            Plugin.Config["Basic", "Enable Mod"].BoxedValue = false;
+            Set("Enable Mod", false);
             Run(1f);
             Assert.Equal(0.0105f, Status(Local, Cold), 5);
         }
@@ -63,7 +63,7 @@ namespace FogColdControl.Tests
             Assert.False(Ascents.isNightCold);
             Assert.Equal(2f * Ascents.nightColdRate, Status(Local, Cold), 5);
 
-            Plugin.Config["Basic", "Night Cold"].BoxedValue = false;
+            Set("Night Cold", false);
             Run(2f);
             Assert.Equal(2f * Ascents.nightColdRate, Status(Local, Cold), 5);
         }

@@ -9,8 +9,8 @@ namespace FogColdControl.Tests
         public FogControlTests()
         {
             Handler.maxWaitTime = 5f;
-            Plugin.Config["Basic", "Fog Delay"].BoxedValue = 10f;
-            Plugin.Config["Basic", "Fog Speed"].BoxedValue = 2f;
+            Set("Fog Delay", 10f);
+            Set("Fog Speed", 2f);
         }
 
         [Fact]
@@ -33,7 +33,7 @@ namespace FogColdControl.Tests
         [Fact]
         public void WithTheModOffTheGamesOwnWaitStartsTheFog()
         {
-            Plugin.Config["Basic", "Enable Mod"].BoxedValue = false;
+            Set("Enable Mod", false);
             Ascents.currentAscent = -1;
             Assert.False(Ascents.fogEnabled);
             Ascents.currentAscent = 0;

@@ -11,14 +11,12 @@ namespace FogColdControl.Tests
         public HudTests()
         {
             Local.Center = new Vector3(0f, 0f, 100f);
-            Map.segments = new[] { new MapHandler.MapSegment { biome = Shore }, new MapHandler.MapSegment { biome = Tropics } };
-            Map.biomes.AddRange(new[] { Shore, Tropics });
         }
 
         [Fact]
         public void HostShowsTheDelayLeftWhileWaitingAndNoSpeed()
         {
-            Plugin.Config["Basic", "Fog Delay"].BoxedValue = 100f;
+            Set("Fog Delay", 100f);
             Run(10f);
             Assert.Equal(
                 new[] { "Fog waiting " + Compact("01:30"), "Distance " + Compact("300") + "m", "ETA " + Compact("--:--"), "Next Tropics" },
@@ -28,7 +26,7 @@ namespace FogColdControl.Tests
         [Fact]
         public void MovingFogShowsItsSpeedAndAnEtaOfDistanceOverSpeed()
         {
-            Plugin.Config["Basic", "Fog Speed"].BoxedValue = 2f;
+            Set("Fog Speed", 2f);
             Handler.StartMovingRPC();
             Run(0.1f);
             Assert.Equal(
@@ -41,7 +39,7 @@ namespace FogColdControl.Tests
         {
             Screen.width = 400;
             Screen.height = 300;
-            Plugin.Config["HUD", "UI Scale"].BoxedValue = 2.5f;
+            Set("UI Scale", 2.5f);
             Run(0.1f);
             RectTransform panel = (RectTransform)HudTexts()[0].transform.parent;
             Assert.InRange(panel.localScale.x, 0.5f, 2.4f);
@@ -51,7 +49,7 @@ namespace FogColdControl.Tests
         [Fact]
         public void NextBiomeIsUnknownPastTheLastSegmentOrThroughALoopedVariantChain()
         {
-            Assert.False(NextBiomeResolver.TryGetNextBiome(Map, Segment.Tropics, out _));
+            Assert.False(NextBiomeResolver.TryGetNextBiome(Map, Segment.Caldera, out _));
             Map.variantSegments = new[] { new MapHandler.MapSegment { biome = Tropics, hasVariant = true } };
             Map.segments[1].hasVariant = true;
             Assert.False(NextBiomeResolver.TryGetNextBiome(Map, Segment.Beach, out _));

@@ -1,4 +1,3 @@
-using System.Linq;
 using UnityEngine;
 using Xunit;
 using static FogColdControl.HudNumericText;
@@ -18,21 +17,16 @@ namespace FogColdControl.Tests
             _zone.localCharacterInsideBounds = true;
         }
 
-        private static string WeatherLine()
-        {
-            return HudTexts().SingleOrDefault(text => text.transform.parent.GetComponent<Canvas>() != null)?.text;
-        }
-
         [Fact]
         public void SnowstormLineCountsDownToItsEndAndGoesOnceTheTimeRunsOut()
         {
             _zone.RPCA_ToggleWind(true, Vector3.zero, 30f);
             Run(0.1f);
-            Assert.Equal("<color=#FF7B7B>Snowstorm</color> ending in " + Compact("30") + " seconds!", WeatherLine());
+            Assert.Equal("<color=#FF7B7B>Snowstorm</color> ending in " + Compact("30") + " seconds!", WeatherLine()?.text);
             Run(2f);
-            Assert.Equal("<color=#FF7B7B>Snowstorm</color> ending in " + Compact("28") + " seconds!", WeatherLine());
+            Assert.Equal("<color=#FF7B7B>Snowstorm</color> ending in " + Compact("28") + " seconds!", WeatherLine()?.text);
             Run(28f);
-            Assert.Null(WeatherLine());
+            Assert.Null(WeatherLine()?.text);
         }
 
         [Fact]
@@ -41,13 +35,13 @@ namespace FogColdControl.Tests
             _zone.windActive = true;
             _zone.RPCA_ToggleWind(false, Vector3.zero, 10f);
             Run(0.1f);
-            Assert.Equal("<color=#FF7B7B>Snowstorm</color> arriving in " + Compact("10") + " seconds!", WeatherLine());
+            Assert.Equal("<color=#FF7B7B>Snowstorm</color> arriving in " + Compact("10") + " seconds!", WeatherLine()?.text);
             LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.SimplifiedChinese;
             Run(0.1f);
-            Assert.Equal("<color=#FF7B7B>暴风雪</color>将在" + Compact("10") + "秒后到来！", WeatherLine());
+            Assert.Equal("<color=#FF7B7B>暴风雪</color>将在" + Compact("10") + "秒后到来！", WeatherLine()?.text);
             _zone.localCharacterInsideBounds = false;
             Run(0.1f);
-            Assert.Null(WeatherLine());
+            Assert.Null(WeatherLine()?.text);
         }
 
         [Fact]
