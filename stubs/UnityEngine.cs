@@ -44,7 +44,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime, timeScale = 1f;
+        public static float deltaTime, time, timeScale = 1f;
     }
 
     public static class Screen
@@ -61,6 +61,7 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             Time.deltaTime = deltaTime * Time.timeScale;
+            Time.time += Time.deltaTime;
             PhotonNetwork.Time += deltaTime;
             foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
             {
