@@ -301,7 +301,7 @@ namespace FogColdControl
             _fogColdSendTimer += Time.deltaTime;
             bool send = _fogColdSendTimer >= 1f;
             if (send) _fogColdSendTimer = 0f;
-            HashSet<int> present = new HashSet<int>();
+            HashSet<int> present = send ? new HashSet<int>() : null;
             foreach (Character character in Character.AllCharacters)
             {
                 if (character == null || character == Character.localCharacter) continue;
@@ -312,7 +312,7 @@ namespace FogColdControl
                     _fogColdLedger.Remove(actor);
                     continue;
                 }
-                present.Add(actor);
+                if (send) present.Add(actor);
                 bool skeleton = character.data.isSkeleton;
                 CharacterAfflictions.STATUSTYPE status = skeleton
                     ? CharacterAfflictions.STATUSTYPE.Injury : CharacterAfflictions.STATUSTYPE.Cold;
