@@ -1167,9 +1167,8 @@ namespace FogColdControl
         internal static bool Localize(object menuInstance)
         {
             UnityEngine.Object unityObject = menuInstance as UnityEngine.Object;
-            // The second comparison uses Unity's overloaded equality, which also catches a
-            // destroyed object that is still referenced.
-            if (unityObject == null || unityObject == null) return false;
+            // Unity's overloaded equality also catches a destroyed object that is still referenced.
+            if (unityObject == null) return false;
             try
             {
                 Dictionary<string, string> map = Plugin.BuildModConfigUiTextMap();
