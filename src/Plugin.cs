@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
@@ -1547,8 +1548,7 @@ namespace FogColdControl
         /// </summary>
         internal void Retain(HashSet<int> actors)
         {
-            foreach (int stale in System.Linq.Enumerable.ToArray(
-                System.Linq.Enumerable.Where(_entries.Keys, actor => !actors.Contains(actor))))
+            foreach (int stale in _entries.Keys.Where(actor => !actors.Contains(actor)).ToArray())
                 _entries.Remove(stale);
         }
     }
