@@ -1456,11 +1456,12 @@ namespace FogColdControl
             bool fogSource,
             bool suppressFog)
         {
-            // The blocked status index depends on the character form: 0 for a skeleton, 2
+            // The blocked status depends on the character form: Injury for a skeleton, Cold
             // otherwise. Blocking only happens for the local character while a fog source is
             // active.
             return localCharacter && fogSource && suppressFog
-                && statusIndex == (skeleton ? 0 : 2);
+                && statusIndex == (int)(skeleton
+                    ? CharacterAfflictions.STATUSTYPE.Injury : CharacterAfflictions.STATUSTYPE.Cold);
         }
 
         internal static float GetNightColdRate(
