@@ -1214,11 +1214,9 @@ namespace FogColdControl
             Type tabType = AccessTools.TypeByName(TabsButtonTypeName);
             if (menu == null || tabType == null) return 0;
             int changed = 0;
-            Component[] buttons = menu.GetComponentsInChildren(tabType, true);
-            foreach (Component button in buttons)
+            foreach (Component button in menu.GetComponentsInChildren(tabType, true))
             {
-                TMP_Text[] texts = button.GetComponentsInChildren<TMP_Text>(true);
-                foreach (TMP_Text text in texts)
+                foreach (TMP_Text text in button.GetComponentsInChildren<TMP_Text>(true))
                 {
                     if (ApplyLocalizedText(text, map)) changed++;
                 }
